@@ -1,0 +1,22 @@
+namespace PacketHound.Core;
+
+public static partial class FirewallManager
+{
+    private static bool HasLocalConditions(dynamic r, int protocol)
+    {
+        static bool Read(Func<bool> accessor) { try { return accessor(); } catch { return false; } }
+        
+        if (protocol == 6 || protocol == 17)
+        {
+            if (Read(() => IsRestricted((string)r.LocalPorts)))
+                return true;
+        }
+        
+        return Read(() => IsRestricted((string)r.LocalAddresses))
+            || Read(() => (string)r.InterfaceTypes is { Length: > 0 } si && !si.Equals("All", StringComparison.OrdinalIgnoreCase))
+            || Read(() => ((int)r.Profiles & 7) != 7);
+    }
+
+    public static List<FirewallRuleInfo> GetPacketHoundRules() =>
+        GetOutboundProgramRules().Where(r => r.IsPacketHound).ToList();
+}

@@ -1,0 +1,35 @@
+namespace PacketHound.Core;
+
+/// <summary>
+/// The machine's one record of its own, shared by the service and the GUI.
+/// One shared file under ProgramData means a single place to look, from
+/// either of the two programs.
+/// </summary>
+public static class Log
+{
+    private static readonly object Gate = new();
+
+    static string FilePath => Path.Combine(Settings.DataDirectory, "packethound.log");
+
+    public static void Info(string message) => Write("INFO ", message);
+
+    public static void Error(string message, Exception? ex = null)
+        => Write("ERROR", ex == null ? message : $"{message}: {ex}");
+
+    static void Write(string level, string message)
+    {
+        // Logging must never be the thing that breaks the program.
+        try
+        {
+            lock (Gate)
+            {
+                Directory.CreateDirectory(Settings.DataDirectory);
+                // Kept small, because it exists to be looked at rather than kept.
+                var info = new FileInfo(FilePath);
+                if (info.Exists && info.Length > 2_000_000) File.Move(FilePath, FilePath + ".old", overwrite: true);
+                File.AppendAllText(FilePath, $"{DateTime.Now:yyyy-MM-dd HH:mm:ss} {level} {message}{Environment.NewLine}");
+            }
+        }
+        catch { }
+    }
+}

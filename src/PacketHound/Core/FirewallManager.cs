@@ -1,0 +1,63 @@
+using System;
+using System.Collections.Generic;
+
+namespace PacketHound.Core
+{
+    public static partial class FirewallManager
+    {
+        public static List<FirewallRuleInfo> GetOutboundProgramRules()
+        {
+            var list = new List<FirewallRuleInfo>();
+            dynamic policy = CreatePolicy();
+            foreach (dynamic rule in policy.Rules)
+            {
+                try
+                {
+                    if ((int)rule.Direction != 2) // NET_FW_RULE_DIR_OUT
+                    {
+                        continue;
+                    }
+                    string appName = rule.ApplicationName;
+                    if (string.IsNullOrWhiteSpace(appName))
+                    {
+                        continue;
+                    }
+                    int proto = rule.Protocol;
+                    string addrs = rule.RemoteAddresses ?? "*";
+                    string port = "*";
+                    if (proto == 6 || proto == 17)
+                    {
+                        port = rule.RemotePorts ?? "*";
+                    }
+                    string svc = rule.ServiceName;
+                    bool hasSvc = !string.IsNullOrEmpty(svc) && svc != "*";
+                    dynamic hasLocal = HasLocalConditions(rule, proto);
+                    string grouping = rule.Grouping ?? "";
+                    string desc = rule.Description ?? "";
+                    RuleDestination dest = grouping == UserGroup ? RuleDestination.FromDescription(desc) : null;
+                    string ruleName = rule.Name ?? "";
+                    RulePort port2 = grouping == UserGroup && !IsSelfRule(ruleName) ? RulePort.FromRule(proto, port) : null;
+                    list.Add(new FirewallRuleInfo
+                    {
+                        Name = ruleName,
+                        ApplicationName = NormalizePath(appName),
+                        Allow = (int)rule.Action == 1,
+                        Enabled = rule.Enabled,
+                        Grouping = grouping,
+                        Description = desc,
+                        Destination = dest,
+                        Port = port2,
+                        Addresses = dest != null ? ParseAddresses(addrs) : new HashSet<string>(),
+                        IsScoped = proto != ProtocolAny || addrs != "*" || port != "*" || hasSvc || hasLocal,
+                        HasOtherConditions = proto != ProtocolAny && port2 == null
+                                           || addrs != "*" && dest == null
+                                           || hasSvc
+                                           || hasLocal
+                    });
+                }
+                catch { }
+            }
+            return list;
+        }
+    }
+}
