@@ -51,7 +51,7 @@ public static partial class FirewallManager
     /// </summary>
     static void AddRule(
         string name, string appPath, bool allow, string grouping,
-        string description, string? remoteAddresses, RulePort? port = null)
+        string description, string? remoteAddresses = null, RulePort? port = null)
     {
         dynamic rule = Activator.CreateInstance(
             Type.GetTypeFromProgID("HNetCfg.FWRule", true)!)!;

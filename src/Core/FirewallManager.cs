@@ -15,7 +15,7 @@ public static partial class FirewallManager
         {
             try
             {
-                if ((int)rule.Direction != (int)NET_FW_RULE_DIRECTION.NET_FW_RULE_DIR_OUT)
+                if ((int)rule.Direction != DirectionOut)
                     continue;
 
                 var saved = new SavedRule
@@ -27,7 +27,7 @@ public static partial class FirewallManager
                     Protocol     = (int)rule.Protocol,
                     LocalAddresses  = (string?)rule.LocalAddresses,
                     RemoteAddresses = (string?)rule.RemoteAddresses,
-                    Allow        = (int)rule.Action == (int)NET_FW_ACTION.NET_FW_ACTION_ALLOW,
+                    Allow        = (int)rule.Action == ActionAllow,
                     Enabled      = (bool)rule.Enabled,
                     Group        = (string?)rule.Grouping ?? "",
                     Profiles     = (int)rule.Profiles,

@@ -119,7 +119,7 @@ public sealed class PendingRequest : INotifyPropertyChanged
     public List<string> AddressesFor(RuleDestination destination, string chosen)
     {
         var addresses = new List<string> { chosen };
-        if (destination.Scope != DestinationScope.Anywhere)
+        if (destination.Scope != RuleScope.Address)
         {
             addresses.AddRange(from d in _destinations where d.HostName != null && destination.Matches(d.HostName) select d.Address);
         }

@@ -54,8 +54,6 @@ public enum PromptDuration
     LastUsed
 }
 
-public enum SignatureStatus { Valid, Unsigned, Invalid, Unknown }
-
 [JsonConverter(typeof(JsonStringEnumConverter<ThemeChoice>))]
 public enum ThemeChoice
 {

@@ -1402,19 +1402,16 @@ public sealed class Controller
                 List<string>? addresses = null;
                 if (edit.Destination is { } destination)
                 {
-                    addresses = destination.Scope != RuleScope.Host ? new List<string>() : new List<string> { destination.Target };
+                    addresses = new List<string>();
                     // A rule for a subnet or range owns its addresses outright: the ones it was already holding get looked up, and a rule switched from one shape to another keeps the addresses it was given by hand.
                     if (destination.Scope != RuleScope.Host && original.Destination is { } existing && destination.Covers(existing))
                     {
                         addresses.AddRange(original.Addresses);
                     }
-                    if (destination.Scope != RuleScope.Host)
+                    addresses.AddRange(await ResolveAsync(new[] { destination.Target }));
+                    if (addresses.Count == 0)
                     {
-                        addresses.AddRange(await ResolveAsync(new[] { destination.Target }));
-                        if (addresses.Count == 0)
-                        {
-                            throw new InvalidOperationException($"No IP addresses were found for {destination.Target}, and Windows Firewall needs at least one. Check the name, or try again once this PC is online.");
-                        }
+                        throw new InvalidOperationException($"No IP addresses were found for {destination.Target}, and Windows Firewall needs at least one. Check the name, or try again once this PC is online.");
                     }
                 }
                 var others = FirewallManager.GetPacketHoundRules().Where(r => FirewallManager.PathEquals(r.ApplicationName, original.ApplicationName) && r.Name != original.Name

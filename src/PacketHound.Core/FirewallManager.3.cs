@@ -76,7 +76,7 @@ public static partial class FirewallManager
     /// <summary>Delete PacketHound rules whose temp expiry has passed (on/before <paramref name="upTo"/>,
     /// or every timed rule when it is null); returns what was removed so callers can drop the
     /// matching allow entries.</summary>
-    public static List<FirewallRuleInfo> RemoveTimedRules(DateTime? upTo)
+    public static List<FirewallRuleInfo> RemoveTimedRules(DateTime? upTo = null)
     {
         var due = GetPacketHoundRules()
             .Where(r => r.Expires is { } e && (upTo == null || e <= upTo.Value))

@@ -8,11 +8,11 @@ public static partial class FirewallManager
         
         if (protocol == 6 || protocol == 17)
         {
-            if (Read(() => IsRestricted((string)r.LocalPorts)))
+            if (Read(() => IsSpecific((string)r.LocalPorts)))
                 return true;
         }
         
-        return Read(() => IsRestricted((string)r.LocalAddresses))
+        return Read(() => IsSpecific((string)r.LocalAddresses))
             || Read(() => (string)r.InterfaceTypes is { Length: > 0 } si && !si.Equals("All", StringComparison.OrdinalIgnoreCase))
             || Read(() => ((int)r.Profiles & 7) != 7);
     }

@@ -54,7 +54,7 @@ public sealed class RuleSnapshot
     public List<FirewallRuleInfo> NameRules(string path, int protocol, int port)
         => For(path)
             .Where(r => r.Enabled
-                && r.Destination?.Scope is RuleScope.LocalSubnet or RuleScope.Internet
+                && r.Destination?.Scope is RuleScope.Host or RuleScope.Domain
                 && (r.Port == null || r.Port.Matches(protocol, port)))
             .ToList();
 }

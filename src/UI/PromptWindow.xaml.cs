@@ -382,7 +382,7 @@ public partial class PromptWindow : Window
         Expires = ExpiresFor(DurationBox.SelectedItem);
         Duration = DurationBox.SelectedItem is ComboBoxItem { Tag: string tag } && Enum.TryParse(tag, out PromptDuration parsed)
             ? parsed
-            : PromptDuration.Once;
+            : PromptDuration.Forever;
         _finished = true;
         Close();
     }

@@ -26,17 +26,17 @@ public static partial class FirewallManager
         rule.Name = saved.Name;
         rule.Description = saved.Description;
         rule.ApplicationName = saved.Application;
-        if (HasText(saved.Service)) rule.ServiceName = saved.Service;
+        if (IsSpecific(saved.Service)) rule.ServiceName = saved.Service;
         rule.Protocol = saved.Protocol;
         if (saved.Protocol == 6 || saved.Protocol == 17) // TCP and UDP
         {
-            if (HasText(saved.LocalPorts)) rule.LocalPorts = saved.LocalPorts;
-            if (HasText(saved.RemotePorts)) rule.RemotePorts = saved.RemotePorts;
+            if (IsSpecific(saved.LocalPorts)) rule.LocalPorts = saved.LocalPorts;
+            if (IsSpecific(saved.RemotePorts)) rule.RemotePorts = saved.RemotePorts;
         }
-        if ((saved.Protocol == 1 || saved.Protocol == 58) && HasText(saved.IcmpTypesAndCodes)) // ICMPv4, ICMPv6
+        if ((saved.Protocol == 1 || saved.Protocol == 58) && IsSpecific(saved.IcmpTypesAndCodes)) // ICMPv4, ICMPv6
             rule.IcmpTypesAndCodes = saved.IcmpTypesAndCodes;
-        if (HasText(saved.LocalAddresses)) rule.LocalAddresses = saved.LocalAddresses;
-        if (HasText(saved.RemoteAddresses)) rule.RemoteAddresses = saved.RemoteAddresses;
+        if (IsSpecific(saved.LocalAddresses)) rule.LocalAddresses = saved.LocalAddresses;
+        if (IsSpecific(saved.RemoteAddresses)) rule.RemoteAddresses = saved.RemoteAddresses;
         rule.Direction = 2; // outbound
         rule.Action = saved.Allow ? 1 : 0;
         rule.Profiles = saved.Profiles;
@@ -72,14 +72,14 @@ public static partial class FirewallManager
     /// group, so the owner can tell them apart from programs they actually installed.
     /// </summary>
     public static string SetAppRule(string appPath, string displayName, bool allow, bool windowsComponent,
-                                    bool temporary = false, string? note = null, DateTime? expires = null)
+                                    bool untilReboot = false, string? note = null, DateTime? until = null)
     {
         RemovePacketHoundRulesFor(appPath);
         note = windowsComponent ? " (Windows component, allowed automatically)" : (note ?? "");
         string name = BuildRuleName(displayName, appPath, null, null);
-        AddRule(name, appPath, allow, windowsComponent ? WindowsGroup : UserGroup, Describe(note, null, temporary, expires));
+        AddRule(name, appPath, allow, windowsComponent ? WindowsGroup : UserGroup, Describe(note, null, untilReboot, until));
         Log.Info($"{(allow ? "Allow" : "Block")} rule created for {appPath}"
-                 + $"{(windowsComponent ? " (Windows)" : "")}{Lifetime(temporary, expires)}");
+                 + $"{(windowsComponent ? " (Windows)" : "")}{Lifetime(untilReboot, until)}");
         return name;
     }
 
@@ -95,7 +95,7 @@ public static partial class FirewallManager
     /// </remarks>
     public static string SetLimitedRule(string appPath, string displayName, bool allow,
                                         RuleDestination? destination, RulePort? port,
-                                        IEnumerable<string> addresses, bool temporary,
+                                        IEnumerable<string> addresses, bool untilReboot,
                                         DateTime? expires = null, string? note = null)
     {
         if (destination is null && port is null)
@@ -114,11 +114,11 @@ public static partial class FirewallManager
         // A rule already out under the same name is replaced.
         if (GetPacketHoundRules().Any(r => r.Name == name)) RemoveRule(name);
         AddRule(name, appPath, allow, UserGroup,
-                Describe(note ?? "", destination, temporary, expires), addressList, port);
+                Describe(note ?? "", destination, untilReboot, expires), addressList, port);
         string count = addressList is null ? ""
             : $" ({addressList.Count(ch => ch == ',') + 1} addresses)";
         Log.Info($"{(allow ? "Allow" : "Block")} rule for {appPath} → "
-                 + $"{RuleScopeText.For(destination, port, "Any connection")}{count}{Lifetime(temporary, expires)}");
+                 + $"{RuleScopeText.For(destination, port, "Any connection")}{count}{Lifetime(untilReboot, expires)}");
         return name;
     }
 

@@ -279,7 +279,7 @@ public static class Signature
 public enum SignatureStatus { Valid, Unsigned, Invalid, Unknown }
 
 /// <param name="ExpiredSigner">The signer, when Windows recognised the signature but refused it because the certificate has expired.</param>
-public sealed record SignatureResult(string? Signer, SignatureStatus Status, string? Problem,
+public sealed record SignatureResult(string? Signer, SignatureStatus Status, string? Problem = null,
                                      string? ExpiredSigner = null);
 
 /// <summary>A program that used to be signed and now isn't, or no longer verifies at all.

@@ -37,7 +37,7 @@ public sealed class SignatureMonitor
         {
             try
             {
-                if (ProgramPresence.Check(path) != ProgramPresence.Presence.Found || !File.Exists(path)) continue;
+                if (ProgramPresence.Check(path) != ProgramState.Present || !File.Exists(path)) continue;
 
                 var info = new FileInfo(path);
                 var stamp = new FileStamp(info.Length, info.LastWriteTimeUtc, info.CreationTimeUtc);

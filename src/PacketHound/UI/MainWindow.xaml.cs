@@ -186,10 +186,10 @@ public partial class MainWindow : Window
         QuietText.Visibility = quiet ? Visibility.Visible : Visibility.Hidden;
         if (quiet)
         {
-            var until = _controller.QuietUntil;
-            var untilText = until is null || until == DateTime.MaxValue
+            var quietUntil = _controller.QuietUntil;
+            var untilText = quietUntil is null || quietUntil == DateTime.MaxValue
                 ? "Quiet mode is on"
-                : "Quiet mode until " + TimeText.When(until.Value);
+                : "Quiet mode until " + TimeText.When(quietUntil.Value);
             QuietText.Text = untilText + ": new apps are blocked without asking, and listed so you can decide later.";
         }
 
@@ -227,7 +227,7 @@ public partial class MainWindow : Window
         {
             FirewallInfo.Text = string.Join("    ", FirewallManager.Profiles.Select(p =>
                 $"{FirewallManager.ProfileName(p)}: {(FirewallManager.IsFirewallEnabled(p) ? "on" : "OFF")}, " +
-                $"outbound default {(FirewallManager.GetDefaultOutboundAction(p) == FirewallAction.Block ? "block" : "allow")}"));
+                $"outbound default {(FirewallManager.GetDefaultOutboundAction(p) == FirewallManager.ActionBlock ? "block" : "allow")}"));
         }
         catch (Exception ex)
         {
