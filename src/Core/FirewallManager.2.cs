@@ -53,8 +53,7 @@ public static partial class FirewallManager
         string name, string appPath, bool allow, string grouping,
         string description, string? remoteAddresses = null, RulePort? port = null)
     {
-        dynamic rule = Activator.CreateInstance(
-            Type.GetTypeFromProgID("HNetCfg.FWRule", true)!)!;
+        dynamic rule = Activator.CreateInstance(ComType("HNetCfg.FWRule"))!;
         rule.Name = name;
         rule.Description = description;
         rule.ApplicationName = appPath;

@@ -13,7 +13,7 @@ public static partial class FirewallManager
         var name = BuildRuleName(SelfRuleTitle, exePath, null, null);
         if (GetPacketHoundRules().Any(r => r.Name == name)) return;
 
-        dynamic r = Activator.CreateInstance(Type.GetTypeFromProgID("HNetCfg.FWRule", throwOnError: true)!)!;
+        dynamic r = Activator.CreateInstance(ComType("HNetCfg.FWRule"))!;
         r.Name = name;
         r.Description = string.Create(CultureInfo.InvariantCulture, $"Created by PacketHound on {DateTime.Now:yyyy-MM-dd HH:mm} so it can check for updates.");
         r.ApplicationName = exePath;

@@ -46,9 +46,12 @@ namespace PacketHound.Core
             _ => p.ToString()
         };
 
+        /// <summary>Where the firewall's COM classes come from: Windows, unless a test hands in a stand-in.</summary>
+        internal static Func<string, Type> ComType = progId => Type.GetTypeFromProgID(progId, true)!;
+
         // HNetCfg.FwPolicy2 and everything it hands back are COM interfaces, so they come to us as
         // dynamic and InvokeMember does the dispatch.
-        private static dynamic CreatePolicy() => Activator.CreateInstance(Type.GetTypeFromProgID("HNetCfg.FwPolicy2", true)!)!;
+        private static dynamic CreatePolicy() => Activator.CreateInstance(ComType("HNetCfg.FwPolicy2"))!;
         private static object? GetIndexed(object o, string property, int index) => o.GetType()
             .InvokeMember(property, BindingFlags.GetProperty, null, o, new object[] { index });
         private static void SetIndexed(object o, string property, int index, object value) => o.GetType()

@@ -22,7 +22,7 @@ public static partial class FirewallManager
     {
         if (!saved.IsRestorable) throw new ArgumentException("Not a PacketHound rule.", nameof(saved));
 
-        dynamic rule = Activator.CreateInstance(Type.GetTypeFromProgID("HNetCfg.FWRule", true)!)!;
+        dynamic rule = Activator.CreateInstance(ComType("HNetCfg.FWRule"))!;
         rule.Name = saved.Name;
         rule.Description = saved.Description;
         rule.ApplicationName = saved.Application;
