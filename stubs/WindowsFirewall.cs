@@ -20,7 +20,8 @@ public sealed class FwRules : System.Collections.IEnumerable
 
     public int Count => _rules.Count;
 
-    public void Add(FwRule rule) => _rules.Add(rule);
+    /// <summary>Takes any object, as a COM call through IDispatch does; FirewallManager hands some rules on as object.</summary>
+    public void Add(object rule) => _rules.Add((FwRule)rule);
 
     public void Remove(string name)
     {

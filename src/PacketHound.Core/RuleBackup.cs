@@ -19,7 +19,7 @@ public sealed class RuleBackup
         PropertyNamingPolicy = System.Text.Json.JsonNamingPolicy.CamelCase
     };
 
-    public string Format { get; set; } = FormatName;
+    public string? Format { get; set; }
     public int Version { get; set; } = 1;
     public string? AppVersion { get; set; }
     public DateTime Created { get; set; }
@@ -31,6 +31,7 @@ public sealed class RuleBackup
     /// <summary>Every rule PacketHound made, by either screen, as they are now.</summary>
     public static RuleBackup FromCurrent(IEnumerable<SignedCopyRule> installerRules) => new()
     {
+        Format = FormatName,
         AppVersion = UpdateService.CurrentVersion.ToString(),
         Created = DateTime.Now,
         Rules = FirewallManager.GetRulesForBackup(),
