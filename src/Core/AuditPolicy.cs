@@ -32,7 +32,6 @@ public static class AuditPolicy
 
     public static void SetFailureAuditing(bool enabled)
     {
-        EnableSecurityPrivilege();
         var auditing = (Query() & Success) | (enabled ? Failure : 0);
         var policy = new AUDIT_POLICY_INFORMATION
         {
