@@ -9,7 +9,11 @@ public sealed class SavedDataTests : IDisposable
     private static readonly string ActivityFile = Path.Combine(Settings.DataDirectory, "activity.jsonl");
     private static readonly string SettingsFile = Path.Combine(Settings.DataDirectory, "settings.json");
 
-    public SavedDataTests() => Dispose();
+    public SavedDataTests()
+    {
+        Directory.CreateDirectory(Settings.DataDirectory);
+        Dispose();
+    }
 
     public void Dispose()
     {
@@ -78,7 +82,6 @@ public sealed class SavedDataTests : IDisposable
     [Fact]
     public void AnUnreadableSettingsFileGivesTheDefaults()
     {
-        Directory.CreateDirectory(Settings.DataDirectory);
         File.WriteAllText(SettingsFile, "{ \"Theme\": 12, ");
 
         var loaded = Settings.Load();
