@@ -31,9 +31,6 @@ public sealed class FwRules : System.Collections.IEnumerable
     /// <summary>As Windows does, a name it doesn't have is an error rather than null.</summary>
     public FwRule Item(string name) => Find(name) ?? throw new FileNotFoundException("No rule named " + name);
 
-    [System.Runtime.CompilerServices.IndexerName("ByName")]
-    public FwRule this[string name] => Item(name);
-
     public void Clear() => _rules.Clear();
 
     public System.Collections.IEnumerator GetEnumerator() => _rules.ToList().GetEnumerator();

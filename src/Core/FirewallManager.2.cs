@@ -12,7 +12,7 @@ public static partial class FirewallManager
     public static bool AddRemoteAddresses(string ruleName, IEnumerable<string> addresses)
     {
         dynamic policy = CreatePolicy();
-        dynamic? rule = policy.Rules[ruleName];
+        dynamic? rule = policy.Rules.Item(ruleName);
         string remote = (string?)rule.RemoteAddresses ?? "*";
         if (remote == "*") return false;  // already blocks everywhere
         var existing = ParseAddresses(remote);
