@@ -1080,7 +1080,7 @@ public sealed class Controller
                 // A name always takes whatever address the name points at now with, a specific connection just the one being refused.
                 var addresses = destination is null ? null : request.AddressesFor(destination, scope!.Address);
                 var name = FirewallManager.SetLimitedRule(request.AppPath, request.DisplayName, allow, destination, port, addresses, untilReboot: untilQuit, expires: expires, note);
-                if (destination is not null && destination.Scope != RuleScope.Host)
+                if (destination is not null && destination.Scope != RuleScope.Address)
                 {
                     AddResolvedAddresses(name, destination, scope!.HostName);
                 }
@@ -1381,7 +1381,9 @@ public sealed class Controller
         string name;
         try
         {
-            if (RuleDestination.Same(original.Destination, edit.Destination) && Equals(original.Port, edit.Port))
+            // A lifetime that is added or changed is written with the rule afresh; in place the rule only changes its action or becomes permanent.
+            var lifetimeKept = (edit.Temporary == original.IsTemporary && edit.Expires == original.Expires) || (!edit.Temporary && edit.Expires is null);
+            if (RuleDestination.Same(original.Destination, edit.Destination) && Equals(original.Port, edit.Port) && lifetimeKept)
             {
                 if (original.Allow != edit.Allow || original.IsWindowsAuto)
                 {
@@ -1404,7 +1406,7 @@ public sealed class Controller
                 {
                     addresses = new List<string>();
                     // A rule for a subnet or range owns its addresses outright: the ones it was already holding get looked up, and a rule switched from one shape to another keeps the addresses it was given by hand.
-                    if (destination.Scope != RuleScope.Host && original.Destination is { } existing && destination.Covers(existing))
+                    if (destination.Scope != RuleScope.Address && original.Destination is { } existing && destination.Covers(existing))
                     {
                         addresses.AddRange(original.Addresses);
                     }
