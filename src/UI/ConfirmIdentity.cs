@@ -16,6 +16,7 @@ public static class ConfirmIdentity
     private const int ERROR_CANCELLED = 1223;
     private const int ERROR_LOGON_FAILURE = 1326;
     private const uint CREDUIWIN_ENUMERATE_CURRENT_USER = 0x200;
+    private const uint CRED_PACK_PROTECTED_CREDENTIALS = 0x1;
     private const int LOGON32_LOGON_INTERACTIVE = 2;
     private const int LOGON32_PROVIDER_DEFAULT = 0;
 
@@ -57,7 +58,8 @@ public static class ConfirmIdentity
         var user = new StringBuilder(userLength);
         var domain = new StringBuilder(domainLength);
         var password = new StringBuilder(passwordLength);
-        if (!CredUnPackAuthenticationBuffer(0, buffer, size, user, ref userLength, domain, ref domainLength, password, ref passwordLength))
+        // Run elevated, the prompt hands the password back protected; this flag unprotects it.
+        if (!CredUnPackAuthenticationBuffer(CRED_PACK_PROTECTED_CREDENTIALS, buffer, size, user, ref userLength, domain, ref domainLength, password, ref passwordLength))
             throw new Win32Exception(Marshal.GetLastWin32Error());
 
         // The prompt names the account as DOMAIN\user; LogonUser wants the two apart.
