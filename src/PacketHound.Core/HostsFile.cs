@@ -17,10 +17,6 @@ public sealed class HostsEntry
     public string NamesText => string.Join(" ", Names);
     public string Comment { get; init; } = "";
 
-    /// <summary>The result of checking this entry, set after it is loaded; <c>null</c> until
-    /// then.</summary>
-    public string? Status { get; internal set; }
-
     /// <summary>Whether this entry points names that are not all local ones at a blocking
     /// address.</summary>
     public bool IsBlock => HostsFile.IsBlockAddress(Address) && !Names.All(HostsFile.IsLocalName);
