@@ -58,7 +58,7 @@ public sealed class RuleRow
     public string AppliesTo => Rule == null ? "Any connection"
         : Rule.HasOtherConditions && !Rule.IsLimited ? "Some connections" : Rule.ScopeLabel;
 
-    public DateTime? CreatedDate => Rule?.Created ?? SignedCopy!.Created;
+    public DateTime? CreatedDate => Rule != null ? Rule.Created : SignedCopy!.Created;
 
     /// <summary>"When was this decision made" is the question the list has to answer, not when Windows heard about it.</summary>
     public string Created => CreatedDate?.ToString("g") ?? "";

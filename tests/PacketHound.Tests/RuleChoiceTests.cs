@@ -79,6 +79,8 @@ public sealed class RuleChoiceTests
             State(new RuleRow { Rule = Info($" Expires {expires:yyyy-MM-dd HH:mm}.") }));
         Assert.Equal(("", "Installer and updater rules can only be switched between Allow and Block."),
             State(new RuleRow { SignedCopy = new SignedCopyRule { FileName = "setup.exe", Signer = "Tool Corp" } }));
+        // A rule made outside PacketHound has no created date to show.
+        Assert.Equal("", new RuleRow { Rule = new FirewallRuleInfo { Name = "Tool", ApplicationName = @"C:\Tool\tool.exe" } }.Created);
 
         static (string, string?) State(RuleRow row) => (row.State, row.CannotEditReason);
     }
