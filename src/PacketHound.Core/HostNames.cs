@@ -79,8 +79,9 @@ public static class HostNames
 
             // Several names can share one address; the shortest is usually the one a person
             // would have typed rather than a long service-supplied one.
-            return search.Get().Cast<System.Management.ManagementObject>()
-                .Select(o => o["Entry"] as string)
+            using var results = search.Get();
+            return results.Cast<System.Management.ManagementObject>()
+                .Select(o => { using (o) return o["Entry"] as string; })
                 .Where(IsUsefulName)
                 .OrderBy(e => e!.Length)
                 .FirstOrDefault();

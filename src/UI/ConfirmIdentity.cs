@@ -77,7 +77,8 @@ public static class ConfirmIdentity
         using var identity = new WindowsIdentity(token);
         CloseHandle(token);
         // Someone else's password proves nothing about the person at this session.
-        return identity.User == WindowsIdentity.GetCurrent().User;
+        using var current = WindowsIdentity.GetCurrent();
+        return identity.User == current.User;
     }
 
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
