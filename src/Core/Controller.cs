@@ -247,7 +247,7 @@ public sealed class Controller
         // Outbound uses deny as the fallback, so anything not otherwise allowed asks first.
         foreach (var profile in FirewallManager.Profiles)
         {
-            FirewallManager.SetDefaultOutboundAction(profile, 0);
+            FirewallManager.SetDefaultOutboundAction(profile, FirewallManager.ActionBlock);
         }
     }
 
@@ -287,7 +287,7 @@ public sealed class Controller
         _tempWatcher.Stop();
         foreach (var profile in FirewallManager.Profiles)
         {
-            FirewallManager.SetDefaultOutboundAction(profile, 1);
+            FirewallManager.SetDefaultOutboundAction(profile, FirewallManager.ActionAllow);
         }
     }
 
@@ -324,7 +324,7 @@ public sealed class Controller
         foreach (var profile in FirewallManager.Profiles)
         {
             var action = Settings.OriginalOutboundActions is not null
-                      && Settings.OriginalOutboundActions.TryGetValue(profile, out var saved) ? saved : 1;
+                      && Settings.OriginalOutboundActions.TryGetValue(profile, out var saved) ? saved : FirewallManager.ActionAllow;
             FirewallManager.SetDefaultOutboundAction(profile, action);
         }
         if (Settings.AuditFailureWasEnabled != true)

@@ -37,7 +37,7 @@ public static partial class FirewallManager
                 if (!saved.IsRestorable)
                     continue;
 
-                if (saved.Protocol is 6 or 17)
+                if (saved.Protocol is RulePort.Tcp or RulePort.Udp)
                 {
                     saved.LocalPorts  = (string?)rule.LocalPorts;
                     saved.RemotePorts = (string?)rule.RemotePorts;

@@ -39,7 +39,7 @@ public static partial class FirewallManager
         string text = string.Create(CultureInfo.InvariantCulture,
             $"Created by PacketHound on {DateTime.Now:yyyy-MM-dd HH:mm}{note}.");
         if (destination != null) text += " " + destination.DescriptionText;
-        if (temporary) text += " Removed when the app quits.";
+        if (temporary) text += " " + TemporaryMarker;
         if (expires is { } at)
             text += string.Create(CultureInfo.InvariantCulture, $" Expires {at:yyyy-MM-dd HH:mm}.");
         return text;
@@ -61,8 +61,8 @@ public static partial class FirewallManager
         if (port != null)
             rule.RemotePorts = port.Port.ToString(CultureInfo.InvariantCulture);
         if (remoteAddresses != null) rule.RemoteAddresses = remoteAddresses;
-        rule.Direction = 2;          // outbound
-        rule.Action = allow ? 1 : 0; // allow : block
+        rule.Direction = DirectionOut;
+        rule.Action = allow ? ActionAllow : ActionBlock;
         rule.Profiles = ProfilesAll;
         rule.InterfaceTypes = "All";
         rule.Grouping = grouping;
@@ -74,6 +74,6 @@ public static partial class FirewallManager
 
     /// <summary>Our own update-check rule uses the same naming convention.</summary>
     static bool IsSelfRule(string name) =>
-        name.StartsWith("PacketHound: PacketHound (update checks, HTTPS only) [",
+        name.StartsWith(RulePrefix + SelfRuleTitle + " [",
             StringComparison.Ordinal);
 }

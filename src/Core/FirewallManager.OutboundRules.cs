@@ -13,7 +13,7 @@ namespace PacketHound.Core
             {
                 try
                 {
-                    if ((int)rule.Direction != 2) // NET_FW_RULE_DIR_OUT
+                    if ((int)rule.Direction != DirectionOut)
                     {
                         continue;
                     }
@@ -25,7 +25,7 @@ namespace PacketHound.Core
                     int proto = rule.Protocol;
                     string addrs = rule.RemoteAddresses ?? "*";
                     string port = "*";
-                    if (proto == 6 || proto == 17)
+                    if (proto == RulePort.Tcp || proto == RulePort.Udp)
                     {
                         port = rule.RemotePorts ?? "*";
                     }
@@ -41,7 +41,7 @@ namespace PacketHound.Core
                     {
                         Name = ruleName,
                         ApplicationName = NormalizePath(appName),
-                        Allow = (int)rule.Action == 1,
+                        Allow = (int)rule.Action == ActionAllow,
                         Enabled = rule.Enabled,
                         Grouping = grouping,
                         Description = desc,

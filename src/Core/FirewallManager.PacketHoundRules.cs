@@ -6,7 +6,7 @@ public static partial class FirewallManager
     {
         static bool Read(Func<bool> accessor) { try { return accessor(); } catch { return false; } }
         
-        if (protocol == 6 || protocol == 17)
+        if (protocol == RulePort.Tcp || protocol == RulePort.Udp)
         {
             if (Read(() => IsSpecific((string)r.LocalPorts)))
                 return true;
@@ -14,7 +14,7 @@ public static partial class FirewallManager
         
         return Read(() => IsSpecific((string)r.LocalAddresses))
             || Read(() => (string)r.InterfaceTypes is { Length: > 0 } si && !si.Equals("All", StringComparison.OrdinalIgnoreCase))
-            || Read(() => ((int)r.Profiles & 7) != 7);
+            || Read(() => ((int)r.Profiles & ProfilesAllBits) != ProfilesAllBits);
     }
 
     public static List<FirewallRuleInfo> GetPacketHoundRules() =>

@@ -17,10 +17,10 @@ public static partial class FirewallManager
         r.Name = name;
         r.Description = string.Create(CultureInfo.InvariantCulture, $"Created by PacketHound on {DateTime.Now:yyyy-MM-dd HH:mm} so it can check for updates.");
         r.ApplicationName = exePath;
-        r.Protocol = 6;       // TCP
+        r.Protocol = RulePort.Tcp;
         r.RemotePorts = "443";
-        r.Direction = 2;      // Outbound
-        r.Action = 1;         // Allow
+        r.Direction = DirectionOut;
+        r.Action = ActionAllow;
         r.Profiles = ProfilesAll;
         r.InterfaceTypes = "All";
         r.Grouping = UserGroup;
@@ -35,7 +35,7 @@ public static partial class FirewallManager
     {
         dynamic policy = CreatePolicy();
         var rule = policy.Rules.Item(ruleName);
-        rule.Action = allow ? 1 : 0;
+        rule.Action = allow ? ActionAllow : ActionBlock;
         rule.Grouping = UserGroup;
         rule.Enabled = true;
         Log.Info("Rule '" + ruleName + "' changed to " + (allow ? "Allow" : "Block"));

@@ -28,7 +28,7 @@ public static partial class FirewallManager
         rule.ApplicationName = saved.Application;
         if (IsSpecific(saved.Service)) rule.ServiceName = saved.Service;
         rule.Protocol = saved.Protocol;
-        if (saved.Protocol == 6 || saved.Protocol == 17) // TCP and UDP
+        if (saved.Protocol == RulePort.Tcp || saved.Protocol == RulePort.Udp)
         {
             if (IsSpecific(saved.LocalPorts)) rule.LocalPorts = saved.LocalPorts;
             if (IsSpecific(saved.RemotePorts)) rule.RemotePorts = saved.RemotePorts;
@@ -37,8 +37,8 @@ public static partial class FirewallManager
             rule.IcmpTypesAndCodes = saved.IcmpTypesAndCodes;
         if (IsSpecific(saved.LocalAddresses)) rule.LocalAddresses = saved.LocalAddresses;
         if (IsSpecific(saved.RemoteAddresses)) rule.RemoteAddresses = saved.RemoteAddresses;
-        rule.Direction = 2; // outbound
-        rule.Action = saved.Allow ? 1 : 0;
+        rule.Direction = DirectionOut;
+        rule.Action = saved.Allow ? ActionAllow : ActionBlock;
         rule.Profiles = saved.Profiles;
         rule.InterfaceTypes = string.IsNullOrEmpty(saved.InterfaceTypes) ? "All" : saved.InterfaceTypes;
         rule.Grouping = saved.Group;

@@ -21,7 +21,7 @@ namespace PacketHound.Core
         public bool IsLimited => Destination != null || Port != null;
         public string ScopeLabel => RuleScopeText.For(Destination, Port, "Any connection");
 
-        public bool IsTemporary => IsPacketHound && Description.Contains("Removed when the app quits.", StringComparison.Ordinal);
+        public bool IsTemporary => IsPacketHound && Description.Contains(FirewallManager.TemporaryMarker, StringComparison.Ordinal);
 
         public DateTime? Expires => IsPacketHound ? FirewallManager.ExpiresFrom(Description) : null;
 
@@ -38,8 +38,8 @@ namespace PacketHound.Core
             }
         }
 
-        public bool IsPacketHound => Grouping is "PacketHound" or "PacketHound (Windows components)";
-        public bool IsWindowsAuto => Grouping == "PacketHound (Windows components)";
+        public bool IsPacketHound => Grouping is FirewallManager.UserGroup or FirewallManager.WindowsGroup;
+        public bool IsWindowsAuto => Grouping == FirewallManager.WindowsGroup;
 
         public DateTime? Created
         {
@@ -58,7 +58,7 @@ namespace PacketHound.Core
         {
             get
             {
-                var name = Name.StartsWith("PacketHound: ", StringComparison.Ordinal) ? Name[13..] : Name;
+                var name = Name.StartsWith(FirewallManager.RulePrefix, StringComparison.Ordinal) ? Name[FirewallManager.RulePrefix.Length..] : Name;
                 name = Regex.Replace(name, @"\s*\[[0-9a-f]{6}\]$", "");
                 var arrow = name.LastIndexOf(" → ", StringComparison.Ordinal);
                 return IsLimited && arrow > 0 ? name[..arrow] : name;

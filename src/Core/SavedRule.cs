@@ -31,6 +31,6 @@ public sealed class SavedRule
     public bool IsRestorable =>
         Name.Length > 0 &&
         !string.IsNullOrWhiteSpace(Application) &&
-        (Group == "PacketHound" || Group == "PacketHound (Windows components)") &&
-        !Description.Contains("Removed when the app quits.", StringComparison.Ordinal);
+        (Group == FirewallManager.UserGroup || Group == FirewallManager.WindowsGroup) &&
+        !Description.Contains(FirewallManager.TemporaryMarker, StringComparison.Ordinal);
 }

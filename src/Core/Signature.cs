@@ -156,11 +156,11 @@ public static class Signature
         var data = new WINTRUST_DATA
         {
             cbStruct = (uint)Marshal.SizeOf<WINTRUST_DATA>(),
-            dwUIChoice = 2, // no UI
-            fdwRevocationChecks = 0,
+            dwUIChoice = WTD_UI_NONE,
+            fdwRevocationChecks = WTD_REVOKE_NONE,
             dwUnionChoice = unionChoice,
             pInfo = info,
-            dwStateAction = 1, // verify
+            dwStateAction = WTD_STATEACTION_VERIFY,
             dwProvFlags = WTD_CACHE_ONLY_URL_RETRIEVAL | WTD_REVOCATION_CHECK_NONE, // no revocation check, cache-only URL retrieval - never phones home
         };
         var action = WINTRUST_ACTION_GENERIC_VERIFY_V2;
@@ -191,7 +191,7 @@ public static class Signature
         }
         finally
         {
-            data.dwStateAction = 2; // close
+            data.dwStateAction = WTD_STATEACTION_CLOSE;
             WinVerifyTrust(new IntPtr(-1), ref action, ref data);
         }
     }
