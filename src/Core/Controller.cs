@@ -699,12 +699,12 @@ public sealed class Controller
             FileStream? fileLock = null;
             try
             {
-                var (lock2, signer) = await Task.Run(() =>
+                string? signer;
+                (fileLock, signer) = await Task.Run(() =>
                 {
                     var l = LockWhenWritten(path);
                     return (l, l is null ? null : Signature.GetVerifiedSigner(path));
                 });
-                fileLock = lock2;
                 if (fileLock is null || !Settings.ProtectionEnabled)
                 {
                     return;

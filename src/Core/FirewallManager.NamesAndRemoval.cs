@@ -169,6 +169,4 @@ public static partial class FirewallManager
         string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
 
     internal static bool IsSpecific(string value) => !string.IsNullOrEmpty(value) && value != "*";
-
-    internal static bool IsNotWildcard(string value) => !string.IsNullOrEmpty(value) && value != "*";
 }

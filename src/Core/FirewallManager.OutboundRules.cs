@@ -31,7 +31,7 @@ namespace PacketHound.Core
                     }
                     string svc = rule.ServiceName;
                     bool hasSvc = !string.IsNullOrEmpty(svc) && svc != "*";
-                    dynamic hasLocal = HasLocalConditions(rule, proto);
+                    bool hasLocal = HasLocalConditions(rule, proto);
                     string grouping = rule.Grouping ?? "";
                     string desc = rule.Description ?? "";
                     RuleDestination dest = grouping == UserGroup ? RuleDestination.FromDescription(desc) : null;

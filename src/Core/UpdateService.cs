@@ -36,7 +36,7 @@ public sealed class UpdateService
 
     private static readonly HttpClient Http = CreateClient();
 
-    private readonly System.Windows.Threading.DispatcherTimer _timer = new()
+    private readonly DispatcherTimer _timer = new()
     {
         Interval = TimeSpan.FromMinutes(2)
     };

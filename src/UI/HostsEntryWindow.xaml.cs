@@ -39,7 +39,7 @@ namespace PacketHound.UI
             _entry = entry;
 
             TitleText.Text = entry == null ? "Add a hosts entry" : $"Change the entry on line {entry.LineNumber}";
-            NamesBox.Text = string.Join(System.Environment.NewLine, entry?.Names ?? names ?? System.Array.Empty<string>());
+            NamesBox.Text = string.Join(Environment.NewLine, entry?.Names ?? names ?? Array.Empty<string>());
             bool blocks = entry == null || entry.Address == "0.0.0.0";
             ActionBox.SelectedIndex = blocks ? 0 : 1;
             AddressBox.Text = blocks ? "" : entry!.Address;
@@ -91,7 +91,7 @@ namespace PacketHound.UI
         {
             error = null;
             var names = new List<string>();
-            foreach (var token in NamesBox.Text.Split(new[] { ' ', '\t', '\r', '\n', ',', ';' }, System.StringSplitOptions.RemoveEmptyEntries))
+            foreach (var token in NamesBox.Text.Split(new[] { ' ', '\t', '\r', '\n', ',', ';' }, StringSplitOptions.RemoveEmptyEntries))
             {
                 var destination = RuleDestination.Parse(RuleScope.Host, token, out var problem);
                 if (destination == null)
@@ -99,7 +99,7 @@ namespace PacketHound.UI
                     error = "“" + (token.Length > 60 ? token[..57] + "…" : token) + "”: " + (problem ?? "not a host name");
                     return null;
                 }
-                if (!names.Contains(destination.Target, System.StringComparer.OrdinalIgnoreCase))
+                if (!names.Contains(destination.Target, StringComparer.OrdinalIgnoreCase))
                 {
                     names.Add(destination.Target);
                 }
@@ -137,7 +137,7 @@ namespace PacketHound.UI
             || edit!.Address != _entry.Address
             || edit.Comment != _entry.Comment
             || edit.Enabled != _entry.Enabled
-            || !edit.Names.SequenceEqual(_entry.Names, System.StringComparer.OrdinalIgnoreCase);
+            || !edit.Names.SequenceEqual(_entry.Names, StringComparer.OrdinalIgnoreCase);
 
         private void Refresh()
         {
@@ -167,9 +167,9 @@ namespace PacketHound.UI
             if (edit.Enabled)
             {
                 int atLine = _entry?.Line ?? int.MaxValue;
-                foreach (var taken in _file.FindNames(edit.Names, _entry).GroupBy(f => f.Item1, System.StringComparer.OrdinalIgnoreCase).Take(3))
+                foreach (var taken in _file.FindNames(edit.Names, _entry).GroupBy(f => f.Name, StringComparer.OrdinalIgnoreCase).Take(3))
                 {
-                    var existing = taken.First().Item2;
+                    var existing = taken.First().Entry;
                     warnings.Add(existing.Line < atLine
                         ? $"{taken.Key} is already on line {existing.LineNumber} ({existing.Effect.ToLowerInvariant()}), which comes first, so this entry won't change where it leads."
                         : $"{taken.Key} is also on line {existing.LineNumber}, further down, which stops counting for it.");
@@ -180,8 +180,8 @@ namespace PacketHound.UI
             {
                 warnings.Add("Windows reads at most 9 names from one line, so these are saved as several lines.");
             }
-            if (edit.Names.Any(n => MicrosoftDomains.Any(d => n.Equals(d, System.StringComparison.OrdinalIgnoreCase)
-                                                              || n.EndsWith("." + d, System.StringComparison.OrdinalIgnoreCase))))
+            if (edit.Names.Any(n => MicrosoftDomains.Any(d => n.Equals(d, StringComparison.OrdinalIgnoreCase)
+                                                              || n.EndsWith("." + d, StringComparison.OrdinalIgnoreCase))))
             {
                 warnings.Add("Microsoft Defender may report a hosts file that redirects Microsoft's servers (as “HostsFileHijack”) and offer to undo it.");
             }

@@ -20,7 +20,7 @@ public partial class HostsView
 {
     HostsFile? _file;
     ListCollectionView? _view;
-    string[] _terms = System.Array.Empty<string>();
+    string[] _terms = Array.Empty<string>();
 
     const string BackupFilter = "Hosts file backup (*.txt)|*.txt|All files (*.*)|*.*";
 
@@ -31,7 +31,7 @@ public partial class HostsView
 
         Loaded += (_, _) =>
         {
-            if (TryFindResource("CellText") is System.Windows.Style cell)
+            if (TryFindResource("CellText") is Style cell)
                 foreach (var column in EntriesGrid.Columns.OfType<DataGridTextColumn>())
                     column.ElementStyle = cell;
         };

@@ -25,12 +25,12 @@ public partial class PromptWindow : Window
         _request = request;
         DataContext = request;
 
-        ((ComboBoxItem)UntilQuitItem).Content = $"Until {request.DisplayName} quits";
+        UntilQuitItem.Content = $"Until {request.DisplayName} quits";
 
         // Choose the duration the person asked for last time.
         DurationBox.SelectedItem = DurationBox.Items.Cast<ComboBoxItem>()
                 .FirstOrDefault(i => (string)i.Tag == duration.ToString())
-            ?? (object)DurationBox.Items[0];
+            ?? DurationBox.Items[0];
 
         if (request.InTempFolder)
         {

@@ -50,11 +50,9 @@ public sealed class TrayIcon : IDisposable
 
         _quietOffItem = new WinForms.ToolStripMenuItem("Stop quiet mode", null, (_, _) => Change(_controller.StopQuiet));
 
-        var downloadUpdate = new WinForms.ToolStripMenuItem("", null, (_, _) => OpenDownloadPage()) { Visible = false };
-        _updateItem = downloadUpdate;
+        _updateItem = new WinForms.ToolStripMenuItem("", null, (_, _) => OpenDownloadPage()) { Visible = false };
 
-        var openDeferredItem = new WinForms.ToolStripMenuItem("", null, (_, _) => _openDeferred()) { Visible = false };
-        _deferredItem = openDeferredItem;
+        _deferredItem = new WinForms.ToolStripMenuItem("", null, (_, _) => _openDeferred()) { Visible = false };
 
         menu.Items.Add(open);
         menu.Items.Add(_deferredItem);
