@@ -24,10 +24,10 @@ namespace PacketHound.Core
                     }
                     int proto = rule.Protocol;
                     string addrs = rule.RemoteAddresses ?? "*";
-                    string port = "*";
+                    string ports = "*";
                     if (proto == RulePort.Tcp || proto == RulePort.Udp)
                     {
-                        port = rule.RemotePorts ?? "*";
+                        ports = rule.RemotePorts ?? "*";
                     }
                     string svc = rule.ServiceName;
                     bool hasSvc = !string.IsNullOrEmpty(svc) && svc != "*";
@@ -36,7 +36,7 @@ namespace PacketHound.Core
                     string desc = rule.Description ?? "";
                     RuleDestination dest = grouping == UserGroup ? RuleDestination.FromDescription(desc) : null;
                     string ruleName = rule.Name ?? "";
-                    RulePort port2 = grouping == UserGroup && !IsSelfRule(ruleName) ? RulePort.FromRule(proto, port) : null;
+                    RulePort rulePort = grouping == UserGroup && !IsSelfRule(ruleName) ? RulePort.FromRule(proto, ports) : null;
                     list.Add(new FirewallRuleInfo
                     {
                         Name = ruleName,
@@ -46,10 +46,10 @@ namespace PacketHound.Core
                         Grouping = grouping,
                         Description = desc,
                         Destination = dest,
-                        Port = port2,
+                        Port = rulePort,
                         Addresses = dest != null ? ParseAddresses(addrs) : new HashSet<string>(),
-                        IsScoped = proto != ProtocolAny || addrs != "*" || port != "*" || hasSvc || hasLocal,
-                        HasOtherConditions = proto != ProtocolAny && port2 == null
+                        IsScoped = proto != ProtocolAny || addrs != "*" || ports != "*" || hasSvc || hasLocal,
+                        HasOtherConditions = proto != ProtocolAny && rulePort == null
                                            || addrs != "*" && dest == null
                                            || hasSvc
                                            || hasLocal

@@ -13,7 +13,7 @@ public static partial class FirewallManager
         }
         
         return Read(() => IsSpecific((string)r.LocalAddresses))
-            || Read(() => (string)r.InterfaceTypes is { Length: > 0 } si && !si.Equals("All", StringComparison.OrdinalIgnoreCase))
+            || Read(() => (string)r.InterfaceTypes is { Length: > 0 } types && !types.Equals("All", StringComparison.OrdinalIgnoreCase))
             || Read(() => ((int)r.Profiles & ProfilesAllBits) != ProfilesAllBits);
     }
 

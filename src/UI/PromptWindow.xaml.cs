@@ -197,7 +197,7 @@ public partial class PromptWindow : Window
     {
         var options = new List<ScopeOption> { new("Any connection", null, "", null) };
 
-        void add(string label, RuleDestination destination, string address, string? host)
+        void Add(string label, RuleDestination destination, string address, string? host)
         {
             if (!options.Any(o => RuleDestination.Same(o.Destination, destination)))
             {
@@ -216,15 +216,15 @@ public partial class PromptWindow : Window
             }
 
             string? name = seen.HostName?.TrimEnd('.').ToLowerInvariant();
-            add("Only " + ip, new(RuleScope.Address, ip), ip, name);
+            Add("Only " + ip, new(RuleScope.Address, ip), ip, name);
             if (name != null)
             {
-                add("Only " + name, new(RuleScope.Host, name), ip, name);
+                Add("Only " + name, new(RuleScope.Host, name), ip, name);
 
                 string? domain = RuleDestination.DomainOf(name);
                 if (domain != null)
                 {
-                    add($"Only {domain} and its subdomains", new(RuleScope.Domain, domain), ip, name);
+                    Add($"Only {domain} and its subdomains", new(RuleScope.Domain, domain), ip, name);
                 }
             }
         }
