@@ -121,7 +121,7 @@ public static partial class FirewallManager
         return temp.Count;
     }
 
-    /// <summary>Remove every rule PacketHound owns (used by the "Remove ALL" button).</summary>
+    /// <summary>Remove every rule PacketHound owns (used when Windows' defaults are restored and the rules deleted).</summary>
     public static int RemoveAllPacketHoundRules()
     {
         var all = GetPacketHoundRules();

@@ -14,9 +14,8 @@ namespace PacketHound.Core
         public const string RulePrefix = "PacketHound: ";
         public const string TemporaryMarker = "Removed when the app quits.";
 
-        // Every remote address is one COM property write, which is RPC to the firewall service. An
-        // app that touches far more endpoints than this (AI tools, mostly) is reserved for the kernel
-        // driver, whose allowlist folds ranges and isn't capped.
+        // Every remote address is one COM property write, which is RPC to the firewall service, so a
+        // rule holds no more than this many; an app that touches far more keeps the newest.
         private const int MaxRemoteAddresses = 1000;
 
         // INetFwRule.Action

@@ -1,9 +1,8 @@
 namespace PacketHound.Core;
 
 /// <summary>
-/// The machine's one record of its own, shared by the service and the GUI.
-/// One shared file under ProgramData means a single place to look, from
-/// either of the two programs.
+/// PacketHound's record of what it did and what went wrong: one file under
+/// ProgramData, beside its settings, so there is a single place to look.
 /// </summary>
 public static class Log
 {

@@ -134,7 +134,7 @@ public sealed class PendingRequest : INotifyPropertyChanged
     public IReadOnlyList<RulePort> Ports => _ports;
     private readonly List<RulePort> _ports = new();
 
-    /// <summary>Paused at some time other than closing: "Leave for now", ten minutes, or quiet mode.</summary>
+    /// <summary>Paused at some time other than closing: "Decide later", for a few minutes, or quiet mode.</summary>
     public DateTime? SnoozedUntil
     {
         get => _snoozedUntil;

@@ -25,7 +25,7 @@ public sealed record RuleDestination(RuleScope Scope, string Target)
     public string Label => Scope == RuleScope.Domain ? "*." + Target : Target;
 
     /// <summary>
-    /// What a new rule for it says, and the screens of the pipe it sits on say.
+    /// What a new rule for it says in its description, which the screens show too.
     /// </summary>
     /// <remarks>
     /// Also how <see cref="FromDescription"/> reads the scope back, because Windows doesn't store it.
@@ -52,7 +52,7 @@ public sealed record RuleDestination(RuleScope Scope, string Target)
         };
     }
 
-    /// <summary>Whether two destinations are the same thing for finding a pipe that has one.</summary>
+    /// <summary>Whether two destinations are the same thing for finding a rule that has one.</summary>
     /// <remarks>
     /// Two nulls are the same; otherwise the scope has to match, and the target ignoring case.
     /// </remarks>
@@ -64,7 +64,7 @@ public sealed record RuleDestination(RuleScope Scope, string Target)
     }
 
     /// <summary>
-    /// Whether a pipe for this destination also covers <paramref name="other"/>.
+    /// Whether a rule for this destination also covers <paramref name="other"/>.
     /// </summary>
     /// <remarks>
     /// A host is covered by a name that matches it, a domain only by a domain that matches it,
@@ -82,7 +82,7 @@ public sealed record RuleDestination(RuleScope Scope, string Target)
     /// </summary>
     /// <remarks>
     /// Accepts text that was copied from a URL rather than typed here, of which only the host is
-    /// kept, a trailing dot, and for a domain the leading <c>*.</c> that is only how the pipe
+    /// kept, a trailing dot, and for a domain the leading <c>*.</c> that is only how the rule
     /// itself is written.
     /// </remarks>
     public static RuleDestination? Parse(RuleScope scope, string text, out string? error)

@@ -54,7 +54,7 @@ public sealed record RulePort(int Protocol, int Port)
     /// <summary>"TCP port 443 (HTTPS)".</summary>
     public string Label => $"{ProtocolName} port {Port}" + (ServiceName(Port) is { } name ? $" ({name})" : "");
 
-    /// <summary>"TCP 443" — for the wizard, where the service row already says what it is.</summary>
+    /// <summary>"TCP 443" — for a rule's name, where the longer label would crowd out the program.</summary>
     public string ShortLabel => $"{ProtocolName} {Port}";
 
     /// <summary>Whether a connection is the one this port describes.</summary>
@@ -79,8 +79,8 @@ public sealed record RulePort(int Protocol, int Port)
 
     /// <summary>A port the person typed, single only.</summary>
     /// <remarks>
-    /// One, because a range is two pipes in disguise and belongs in the per-rule editor where
-    /// that's visible.
+    /// One, because a rule's port is only read back when it is a single number: a range is a
+    /// condition set outside PacketHound.
     /// </remarks>
     public static RulePort? Parse(int protocol, string text, out string? error)
     {

@@ -11,7 +11,7 @@ public sealed class RuleRow
     public FirewallRuleInfo? Rule { get; init; }
     public SignedCopyRule? SignedCopy { get; init; }
 
-    /// <summary>Whether the program is still there to be continued.</summary>
+    /// <summary>Whether the program is still on this PC.</summary>
     public ProgramState Program { get; init; }
     public bool IsMissing => Program == ProgramState.Missing;
 

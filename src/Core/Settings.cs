@@ -57,15 +57,14 @@ public sealed record WindowPlacement(double Left, double Top, double Width, doub
 public sealed record SortSetting(string Member, bool Descending);
 
 /// <summary>
-/// Settings kept in the one place both the background service (LocalSystem)
-/// and the GUI can see: a file under the machine's program data. The service
-/// cannot read settings kept under HKCU, because it runs as SYSTEM and would
-/// look at the wrong hive.
+/// Settings kept in a file under the machine's program data rather than under
+/// one user's HKCU, since what they govern (the firewall's defaults, its
+/// rules) belongs to the machine.
 /// </summary>
 public sealed class Settings
 {
     /// <summary>
-    /// Shared across the service and the GUI.
+    /// Where the settings, the log and the activity list are kept.
     /// </summary>
     public static string DataDirectory { get; } = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "PacketHound");
@@ -149,7 +148,7 @@ public sealed class Settings
 
     public bool FirstRunCompleted { get; set; } = false;
     /// <summary>
-    /// Whether packetHound is currently protecting this PC.
+    /// Whether PacketHound is currently protecting this PC.
     /// </summary>
     public bool ProtectionEnabled { get; set; }
 
@@ -166,14 +165,14 @@ public sealed class Settings
     public PromptDuration LastPromptDuration { get; set; }
 
     /// <summary>
-    /// The outbound setting each built-in Firewall group had before
-    /// packetHound first changed it, keyed by the group's number. The value
+    /// The outbound setting each firewall profile had before
+    /// PacketHound first changed it, keyed by the profile's number. The value
     /// is the NET_FW_ACTION number, so rule actions already on disk
     /// round-trip through it without remapping.
     /// </summary>
     public Dictionary<int, int> OriginalOutboundActions { get; set; }
     /// <summary>
-    /// Whether the failure-side audit policy was enabled when packetHound
+    /// Whether the failure-side audit policy was enabled when PacketHound
     /// turned it on, so this knows whether turning protection off should
     /// switch it back off. Null until protection has recorded the original.
     /// </summary>
@@ -186,7 +185,7 @@ public sealed class Settings
     /// </summary>
     public ThemeChoice Theme { get; set; }
     /// <summary>
-    /// Whether to check github for a newer release now and then. Off stops
+    /// Whether to check PacketHound's website for a newer release now and then. Off stops
     /// the checks for good.
     /// </summary>
     public bool CheckForUpdates { get; set; } = true;
@@ -211,9 +210,8 @@ public sealed class Settings
     /// </summary>
     public Dictionary<string, SortSetting> GridSorts { get; set; } = new();
     /// <summary>
-    /// Default-deny turned off for a while rather than for good. Null is not
-    /// paused. Stored as UTC so it means the same instant wherever the machine
-    /// is moved.
+    /// Default-deny turned off for a while rather than for good: when
+    /// protection comes back on by itself. Null is not paused.
     /// </summary>
     public DateTime? PausedUntil { get; set; }
     /// <summary>

@@ -10,13 +10,13 @@ public enum RuleScope
 }
 
 /// <summary>
-/// Whether a program has been registered with Windows yet.
+/// Whether a rule's program is still on this PC, as <see cref="ProgramPresence"/> finds it.
 /// </summary>
 public enum ProgramState
 {
-    /// <summary>Windows has applied its firewall rules for it.</summary>
+    /// <summary>Its file is there.</summary>
     Present,
-    /// <summary>No rules yet.</summary>
+    /// <summary>Its file is gone.</summary>
     Missing,
     /// <summary>The program lives on a removable or network drive that is not available.</summary>
     DriveUnavailable,
@@ -48,7 +48,7 @@ public enum PromptDuration
     OneHour,
     RestOfToday,
     /// <summary>
-    /// The duration last applied for this program, or <see cref="Forever"/> if there isn't one.
+    /// The duration last chosen at a prompt, or <see cref="Forever"/> if there isn't one.
     /// </summary>
     LastUsed
 }
