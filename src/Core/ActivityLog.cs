@@ -90,7 +90,7 @@ public sealed class ActivityLog
             }
         }
 
-        // Every so often rather than on every flush, which runs a few times a second.
+        // Every so often rather than on every flush, which runs every few seconds.
         if (now - _lastPrune > PruneEvery)
         {
             _lastPrune = now;

@@ -1619,7 +1619,7 @@ public sealed class Controller
             Log.Info($"Signature of {change.Path} changed: was {change.RecordedText}, now it {change.NowText}");
             AddNote(AppDetails.For(change.Path).DisplayName, change.Path, $"{change.StateText} · was {change.RecordedText}, now it {change.NowText}");
         }
-        if (newlyChanged.Count > 0 | goneUnseen)
+        if (newlyChanged.Count > 0 || goneUnseen)
         {
             RulesChanged?.Invoke(this, EventArgs.Empty);
         }
